@@ -192,7 +192,6 @@ public partial class MainWindow : Window
         LogBox.Clear();
         var model = ModelBox.Text.Length == 0
             ? "small" : ((System.Windows.Controls.ComboBoxItem)ModelBox.SelectedItem).Content!.ToString()!;
-        model = ModelBox.Text == "large-v3" ? "large" : model;   // large-v3 는 demo 가 large 로 받음
         var lang = ((System.Windows.Controls.ComboBoxItem)LangBox.SelectedItem).Tag!.ToString()!;
         try
         {
@@ -234,14 +233,13 @@ public partial class MainWindow : Window
                 throw new Exception("FFmpeg 실패: " + stderr[^Math.Min(300, stderr.Length)..]);
 
             // 모델 확보 (최초 1회 자동 다운로드, 이후 캐시 재사용)
-            var mname = model == "large" ? "large-v3" : model;   // 사용자는 large 로 입력해도 동작
             Directory.CreateDirectory(ModelDir);
-            var bin = Path.Combine(ModelDir, $"ggml-{mname}.bin");
+            var bin = Path.Combine(ModelDir, $"ggml-{model}.bin");
             if (!File.Exists(bin))
             {
-                Log($"모델 자동 다운로드: {mname} (최초 1회)");
+                Log($"모델 자동 다운로드: {model} (최초 1회)");
                 var part = bin + ".part";
-                await DownloadAsync(string.Format(ModelUrlFmt, mname), part, "모델 다운로드", 10, 40);
+                await DownloadAsync(string.Format(ModelUrlFmt, model), part, "모델 다운로드", 10, 40);
                 File.Move(part, bin, true);
             }
 
