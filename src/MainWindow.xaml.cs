@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
     private async void Window_Loaded(object s, RoutedEventArgs e)
     {
-        // GPU(Vulkan) 감지 - 실제 준비되는 GPU 종류를 화면에 명시(사용자 요구)
+        // GPU(Vulkan) 감지 - 실제 준비되는 GPU 종류를 화면에 명시
         var (gpu, gpuMsg) = await Task.Run(DetectDevice);
         SetGpuStatus(gpuMsg, gpu);
 
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
     {
         _video = path;
         FileText.Text = Path.GetFileName(path);
-        _outDir = Path.GetDirectoryName(path)!;     // 저장 폴더 = 영상 폴더(사용자 요구)
+        _outDir = Path.GetDirectoryName(path)!;     // 저장 폴더 = 영상 폴더
         OutText.Text = _outDir;
     }
 
@@ -244,9 +244,9 @@ public partial class MainWindow : Window
             }
 
             Report(42, "모델 로딩 중...");
-            using var factory = WhisperFactory.FromPath(bin);   // demo 와 동일한 방식(factory 1회 생성)
+            using var factory = WhisperFactory.FromPath(bin);   // factory 1회 생성
 
-            // ★ 어떤 런타임이 실제로 로드됐는지 검사(FSD §4.1 요구: GPU/CPU 명확화)
+            // 어떤 런타임이 실제로 로드됐는지 검사(GPU/CPU 명확화)
             var rt = RuntimeOptions.LoadedLibrary?.ToString() ?? "unknown";
             bool realGpu = rt.Contains("Vulkan", StringComparison.OrdinalIgnoreCase);
             Log($"실제 사용 런타임: {rt}");
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            try { Directory.Delete(work, true); } catch { }   // 임시 오디오 정리 = FSD §11.2 자동 정리 기준
+            try { Directory.Delete(work, true); } catch { }   // 임시 오디오 정리
         }
     }
 
